@@ -78,7 +78,7 @@ public sealed class Plugin : BaseUnityPlugin {
   catch(Exception e){_uiFailed=true;_ui?.Destroy();Report(e);Logger.LogError("Pouch UI disabled for this session. Saved contents are retained.");}}
  internal void Report(Exception error)=>Logger.LogError(error);
  internal static void InventoryChanged(Inventory inventory)=>AccessTools.Method(typeof(Inventory),"Changed").Invoke(inventory,new object[]{false,false});
- void OnDestroy(){SlotCount.SettingChanged-=OnPouchSettingsChanged;WeightPercent.SettingChanged-=OnPouchSettingsChanged;RegularStackLimit.SettingChanged-=OnPouchSettingsChanged;PortalRestrictedStackLimit.SettingChanged-=OnPouchSettingsChanged;BlockPortalWithRestrictedItems.SettingChanged-=OnPouchSettingsChanged;Sync?.Reset();_ui?.Destroy();_harmony?.UnpatchSelf();}}
+ void OnDestroy(){SlotCount.SettingChanged-=OnPouchSettingsChanged;WeightPercent.SettingChanged-=OnPouchSettingsChanged;RegularStackLimit.SettingChanged-=OnPouchSettingsChanged;PortalRestrictedStackLimit.SettingChanged-=OnPouchSettingsChanged;BlockPortalWithRestrictedItems.SettingChanged-=OnPouchSettingsChanged;Sync?.Reset();_ui?.Destroy();_harmony?.UnpatchAll(Id);}}
 static class Drag{
  internal static ItemDrop.ItemData Item(InventoryGui gui)=>Traverse.Create(gui).Field("m_dragItem").GetValue<ItemDrop.ItemData>();
  internal static Inventory Inventory(InventoryGui gui)=>Traverse.Create(gui).Field("m_dragInventory").GetValue<Inventory>();
