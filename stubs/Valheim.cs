@@ -11,7 +11,7 @@ public struct Vector2i {
  public Vector2i(int x,int y){this.x=x;this.y=y;}
 }
 public static class Game {public static int m_worldLevel;}
-public class MessageHud {public enum MessageType{TopLeft,Center}}
+public class MessageHud {public enum MessageType{Center}}
 public class ItemDrop {
  public class ItemData {
   public enum ItemType{None,Material,Consumable,OneHandedWeapon,TwoHandedWeapon,Bow,Shield,Helmet,Chest,Legs,Shoulder,Utility,Tool,Torch,Trinket,Ammo,AmmoNonEquipable}
@@ -29,9 +29,9 @@ public class ItemDrop {
  }
 }
 public class Inventory {
- readonly string m_name;readonly int m_width,m_height;readonly List<ItemDrop.ItemData> m_inventory=new();
+ readonly int m_width,m_height;readonly List<ItemDrop.ItemData> m_inventory=new();
  public Action m_onChanged;
- public Inventory(string name,Sprite bkg,int w,int h){m_name=name;m_width=w;m_height=h;}
+ public Inventory(string name,Sprite bkg,int w,int h){m_width=w;m_height=h;}
  public List<ItemDrop.ItemData> GetAllItems()=>m_inventory;
  public int GetWidth()=>m_width;
  public int GetHeight()=>m_height;
