@@ -7,6 +7,6 @@ internal static class SlotRules
         maxStackSize <= 1 ? 1 : teleportable ? regularLimit : restrictedLimit;
 
     internal static int TransferAmount(bool locked, int capacity, int occupiedStack, bool sameType, int itemStack, int requested) =>
-        locked || !sameType || requested <= 0 ? 0 :
+        locked || !sameType ? 0 :
         System.Math.Max(0, System.Math.Min(System.Math.Min(requested, itemStack), capacity - occupiedStack));
 }
