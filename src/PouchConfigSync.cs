@@ -30,17 +30,17 @@ internal sealed class PouchConfigSync {
  static ZNetPeer ReadyPeer(ZNet net,ZRpc rpc)=>net.GetPeers().Find(p=>p.m_rpc==rpc&&p.IsReady());
  void SendPolicy(ZRpc rpc){
   var policy=_localPolicy();var package=new ZPackage();
-  package.Write(3);package.Write(policy.Slots);package.Write(policy.WeightPercent);package.Write(policy.RegularStackLimit);package.Write(policy.PortalRestrictedStackLimit);package.Write(policy.BlockPortalWithRestrictedItems?1:0);
+  package.Write(PouchPolicy.Protocol);package.Write(policy.Slots);package.Write(policy.WeightPercent);package.Write(policy.RegularStackLimit);package.Write(policy.PortalRestrictedStackLimit);package.Write(policy.BlockPortalWithRestrictedItems?1:0);
   rpc.Invoke(ConfigRpc,package);
  }
  void ReceiveAck(ZRpc rpc,int protocol){
-  if(!_session||!_session.IsServer()||protocol!=3||ReadyPeer(_session,rpc)==null||!_subscribers.Add(rpc))return;
+  if(!_session||!_session.IsServer()||protocol!=PouchPolicy.Protocol||ReadyPeer(_session,rpc)==null||!_subscribers.Add(rpc))return;
   _log("Client acknowledged server pouch settings.");
  }
  void ReceiveConfig(ZRpc rpc,ZPackage package){
   if(!_session||_session.IsServer()||_session.GetPeers().Find(p=>p.m_rpc==rpc&&p.m_server)==null)return;
   try{
-   if(package.Size()!=24||package.ReadInt()!=3)throw new FormatException("Unsupported pouch config packet.");
+   if(package.Size()!=24||package.ReadInt()!=PouchPolicy.Protocol)throw new FormatException("Unsupported pouch config packet.");
    int slots=package.ReadInt(),weight=package.ReadInt(),regularLimit=package.ReadInt(),restrictedLimit=package.ReadInt(),block=package.ReadInt();
    if(block!=0&&block!=1)throw new FormatException("Invalid portal restriction flag.");
    var policy=new PouchPolicy(slots,weight,regularLimit,restrictedLimit,block==1);
@@ -52,7 +52,7 @@ internal sealed class PouchConfigSync {
   bool changed=_remotePolicy==null||_remotePolicy.Value.Slots!=policy.Slots||_remotePolicy.Value.WeightPercent!=policy.WeightPercent||_remotePolicy.Value.RegularStackLimit!=policy.RegularStackLimit||_remotePolicy.Value.PortalRestrictedStackLimit!=policy.PortalRestrictedStackLimit||_remotePolicy.Value.BlockPortalWithRestrictedItems!=policy.BlockPortalWithRestrictedItems;
   _pendingServer=null;_pendingPolicy=null;_authority=rpc;_remotePolicy=policy;
   if(changed)_log("Server pouch settings applied: "+Describe(policy)+". Local config file preserved.");
-  rpc.Invoke(AckRpc,3);
+  rpc.Invoke(AckRpc,PouchPolicy.Protocol);
  }
  static string Describe(PouchPolicy policy)=>$"{policy.Slots} slots, {policy.WeightPercent}% weight, regular stack limit {policy.RegularStackLimit}, portal-restricted stack limit {policy.PortalRestrictedStackLimit}, block portals with restricted items {policy.BlockPortalWithRestrictedItems}";
  internal void Tick(ZNet net){
