@@ -31,14 +31,7 @@ public sealed class Plugin : BaseUnityPlugin {
   VerticalOffset=Config.Bind("Interface","VerticalOffset",0f,new ConfigDescription("Additional pouch offset in UI units. Positive moves down; negative moves up.",new AcceptableValueRange<float>(-500,500)));
 
   Sync=new PouchConfigSync(
-   ()=>{
-    int slots=SlotCount.Value;
-    int weight=WeightPercent.Value;
-    int regularStackLimit=RegularStackLimit.Value;
-    int portalRestrictedStackLimit=PortalRestrictedStackLimit.Value;
-    bool blockPortals=BlockPortalWithRestrictedItems.Value;
-    return new PouchPolicy(slots,weight,regularStackLimit,portalRestrictedStackLimit,blockPortals);
-   },
+   ()=>new PouchPolicy(SlotCount.Value,WeightPercent.Value,RegularStackLimit.Value,PortalRestrictedStackLimit.Value,BlockPortalWithRestrictedItems.Value),
    message=>Logger.LogInfo(message));
   SlotCount.SettingChanged+=OnPouchSettingsChanged;
   WeightPercent.SettingChanged+=OnPouchSettingsChanged;

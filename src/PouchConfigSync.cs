@@ -23,8 +23,7 @@ internal sealed class PouchConfigSync {
   }}
  internal void PeerReady(ZNet net,ZRpc rpc){
   if(net!=_session||!net.IsServer()||ReadyPeer(net,rpc)==null)return;
-  PouchPolicy policy=_localPolicy();
-  _log("Offering server pouch settings: "+Describe(policy)+".");
+  _log("Offering server pouch settings: "+Describe(_localPolicy())+".");
   SendPolicy(rpc);
  }
  static ZNetPeer ReadyPeer(ZNet net,ZRpc rpc)=>net.GetPeers().Find(p=>p.m_rpc==rpc&&p.IsReady());

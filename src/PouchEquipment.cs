@@ -8,7 +8,7 @@ namespace SafePouch {
 internal static class PouchEquipment {
  static Inventory _previewInventory;static PouchState _previewState;
  static PouchState For(Inventory inventory){
-  if(inventory==_previewInventory){var preview=_previewState;return preview==null||preview.Locked?null:_previewState;}
+  if(inventory==_previewInventory)return _previewState==null||_previewState.Locked?null:_previewState;
   var player=Player.m_localPlayer;if(!player||inventory!=player.GetInventory())return null;
   var state=Plugin.Current;return state==null||state.Locked?null:state;
  }
