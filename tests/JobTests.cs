@@ -14,7 +14,7 @@ public class JobTests
     private const string Key = "local.valheim.safepouch.inventory.v1";
 
     [Fact]
-    public void J1_LoadBindsTheSettingsAndAppliesEveryPatch()
+    public void LoadBindsTheSettingsAndAppliesEveryPatch()
     {
         using var world = new World();
         var config = File.ReadAllText(Plugin.Instance.Config.ConfigFilePath);
@@ -26,7 +26,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J2_PanelHoldsTheSlotsInRowsOfSevenBelowThePlayerPanel()
+    public void PanelHoldsTheSlotsInRowsOfSevenBelowThePlayerPanel()
     {
         using var world = new World();
         Plugin.Instance.SlotCount.Value = 9;
@@ -52,7 +52,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J3_ClicksMoveItemsInAndOutOfThePouchButNotIntoAContainer()
+    public void ClicksMoveItemsInAndOutOfThePouchButNotIntoAContainer()
     {
         using var world = new World();
         Plugin.Instance.RegularStackLimit.Value = 20;
@@ -79,7 +79,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J4_PouchIsSavedWithTheCharacterAndLoadedAgain()
+    public void PouchIsSavedWithTheCharacterAndLoadedAgain()
     {
         using var world = new World();
         Put(world.Pouch, "$item_wood", 30); Put(world.Pouch, "$item_stone", 12, x: 2);
@@ -91,7 +91,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J4_OlderSavesLoadAndBadDataLocksThePouchAndIsKept()
+    public void OlderSavesLoadAndBadDataLocksThePouchAndIsKept()
     {
         using var world = new World();
         static string Payload(int stack)
@@ -114,7 +114,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J5_PouchWeightCountsAtWeightPercent()
+    public void PouchWeightCountsAtWeightPercent()
     {
         using var world = new World();
         Put(world.Inventory, "$item_stone", 10); Put(world.Pouch, "$item_wood", 20);
@@ -126,7 +126,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J6_CostsSeeAndTakePouchItemsAfterTheInventorys()
+    public void CostsSeeAndTakePouchItemsAfterTheInventorys()
     {
         using var world = new World();
         var own = Put(world.Inventory, "$item_wood", 5);
@@ -142,7 +142,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J7_PouchGearAndAmmoAreEquippedUsedRepairedAndRestored()
+    public void PouchGearAndAmmoAreEquippedUsedRepairedAndRestored()
     {
         using var world = new World();
         var sword = Put(world.Pouch, "$item_sword", type: ItemType.OneHandedWeapon, maxStack: 1);
@@ -171,7 +171,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J8_ConsumablesAreEatenFromThePouchAndRemovalsComeOutOfIt()
+    public void ConsumablesAreEatenFromThePouchAndRemovalsComeOutOfIt()
     {
         using var world = new World();
         var berries = Put(world.Pouch, "$item_raspberry", 10, type: ItemType.Consumable);
@@ -188,7 +188,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J9_RestrictedPouchItemsBlockPortalsOnlyWhenSet()
+    public void RestrictedPouchItemsBlockPortalsOnlyWhenSet()
     {
         using var world = new World();
         Put(world.Pouch, "$item_copperore", teleportable: false);
@@ -199,7 +199,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J10_J11_ClientTakesTheServerSettingsAndItsChangesUntilDisconnect()
+    public void ClientTakesTheServerSettingsAndItsChangesUntilDisconnect()
     {
         using var world = new World();
         var server = Plugin.Instance.Sync; var serverNet = ZNet.instance;
@@ -233,7 +233,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J11_ChangedSettingsReachThePouch()
+    public void ChangedSettingsReachThePouch()
     {
         using var world = new World();
         Plugin.Instance.SlotCount.Value = 6;
